@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Text.Json.Serialization;
 
 namespace ValsaNex.Models;
 
@@ -13,6 +14,8 @@ public class DeploymentProfile
     public string Name { get; set; } = "";
     public string Description { get; set; } = "";
     public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    [JsonIgnore]
+    public DateTime CreatedUtc { get => CreatedAt; set => CreatedAt = value; }
     public bool IsBuiltIn { get; set; }
     public List<string> OnlinePackageIds { get; set; } = new();
     public List<string> OfflinePackageIds { get; set; } = new();

@@ -28,4 +28,9 @@ public class DeploymentSummary
     public int Processed => Completed + Failed + Blocked + Skipped + Cancelled + RestartRequired;
     public double Progress => Total == 0 ? 0 : Processed * 100.0 / Total;
     public TimeSpan Duration => FinishedAt - StartedAt;
+    /// <summary>
+    /// Only Failed and Blocked count as issues; cancelled, restart-required and pending tasks leave
+    /// this false.
+    /// </summary>
+    public bool HasIssues => Failed > 0 || Blocked > 0;
 }

@@ -2,6 +2,7 @@
  * One unit of work in a deployment: Type selects which of the three package references applies,
  * and Status starts at Pending and moves through the listed states. ExitCode, Message and the
  * timestamps record the result. Duration stays zero until both StartedAt and FinishedAt are set.
+ * Detail holds the text a deployment run shows for the task.
  */
 using System;
 
@@ -33,6 +34,7 @@ public class DeploymentTask
     public DeploymentType Type { get; set; }
     public DeploymentStatus Status { get; set; } = DeploymentStatus.Pending;
     public string Message { get; set; } = "";
+    public string Detail { get; set; } = "";
     public SoftwarePackage? OnlinePackage { get; set; }
     public CustomSoftwarePackage? OfflinePackage { get; set; }
     public SoftwareUpdate? UpdatePackage { get; set; }
