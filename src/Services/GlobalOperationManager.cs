@@ -4,7 +4,6 @@
  * slot again. IsBusy reports whether a lease is currently held.
  */
 using System;
-using System.Threading;
 
 namespace ValsaNex.Services
 {
@@ -33,32 +32,23 @@ namespace ValsaNex.Services
                     return null;
                 }
 
-                current = new OperationLease(name);
+                current = new OperationLease();
                 return current;
             }
         }
 
         public sealed class OperationLease : IDisposable
         {
-            private int disposed;
-
-            internal OperationLease(string name)
+            internal OperationLease()
             {
-                Name = name;
             }
 
-            public string Name { get; }
-
             /// <summary>
-            /// Releases the slot once; a second Dispose does nothing.
+            /// Releases the slot only while this lease holds it, so a second Dispose leaves a
+            /// later lease in place.
             /// </summary>
             public void Dispose()
             {
-                if (Interlocked.Exchange(ref disposed, 1) != 0)
-                {
-                    return;
-                }
-
                 lock (sync)
                 {
                     if (ReferenceEquals(current, this))
