@@ -43,10 +43,10 @@ public static class SmartLoggerService
     public static string Preparing(string name)
         => Local($"Preparing {name}...", $"Preparando {name}...");
 
-    public static InstallationOutcome Classify(int exitCode) => exitCode switch
+    public static InstallationOutcome Classify(int exitCode) => OperationHistoryService.GetInstallerStatus(exitCode) switch
     {
-        0 or 3010 or 1641 => InstallationOutcome.Installed,
-        unchecked((int)0x8A150061) or unchecked((int)0x8A15002B) => InstallationOutcome.Skipped,
+        "Successful" or "Restart required" or "Restart initiated" => InstallationOutcome.Installed,
+        "Already installed" or "No applicable update" => InstallationOutcome.Skipped,
         _ => InstallationOutcome.Failed
     };
 

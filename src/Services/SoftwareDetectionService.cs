@@ -10,8 +10,6 @@ namespace ValsaNex.Services;
 
 public static class SoftwareDetectionService
 {
-    private const int NoPackageFound = unchecked((int)0x8A150014);
-
     public static async Task DetectAsync(SoftwarePackage package)
     {
         ArgumentNullException.ThrowIfNull(package);
@@ -40,7 +38,7 @@ public static class SoftwareDetectionService
         }
 
         package.InstalledVersion = "";
-        package.InstallStatus = exitCode == NoPackageFound
+        package.InstallStatus = exitCode == WinGetResolverService.NoPackageFound
             ? SoftwareInstallStatus.Available
             : SoftwareInstallStatus.Unknown;
     }

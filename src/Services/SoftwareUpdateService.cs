@@ -10,8 +10,6 @@ namespace ValsaNex.Services;
 
 public static class SoftwareUpdateService
 {
-    private const int NoPackageFound = unchecked((int)0x8A150014);
-
     public static async Task<List<SoftwareUpdate>> ScanAsync()
     {
         var (exitCode, output) = await WinGetResolverService.RunAsync(null,
@@ -39,7 +37,7 @@ public static class SoftwareUpdateService
             })
             .ToList();
 
-        if (updates.Count == 0 && exitCode != 0 && exitCode != NoPackageFound)
+        if (updates.Count == 0 && exitCode != 0 && exitCode != WinGetResolverService.NoPackageFound)
             throw new InvalidOperationException($"WinGet error: 0x{(uint)exitCode:X8}");
         return updates;
     }

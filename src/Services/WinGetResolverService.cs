@@ -10,6 +10,11 @@ namespace ValsaNex.Services;
 
 public static class WinGetResolverService
 {
+    /// <summary>
+    /// The exit code WinGet gives when no installed package matches.
+    /// </summary>
+    internal const int NoPackageFound = unchecked((int)0x8A150014);
+
     public static Task<string> ResolveAsync()
     {
         var folders = new List<string>
