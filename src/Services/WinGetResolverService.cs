@@ -3,7 +3,6 @@
  * every folder on PATH; when neither holds winget.exe the bare name is left for the system to
  * resolve. ReadTable reads the column tables that WinGet prints for list and upgrade.
  */
-using System.Diagnostics;
 using System.Text;
 
 namespace ValsaNex.Services;
@@ -31,38 +30,8 @@ public static class WinGetResolverService
     /// Runs WinGet with each argument passed on its own and returns its exit code and everything
     /// it printed; non-blank lines are also reported as they arrive.
     /// </summary>
-    internal static async Task<(int ExitCode, string Output)> RunAsync(IProgress<string>? progress, params string[] arguments)
-    {
-        var info = new ProcessStartInfo
-        {
-            FileName = await ResolveAsync(),
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-            StandardOutputEncoding = Encoding.UTF8,
-            CreateNoWindow = true
-        };
-        foreach (var argument in arguments)
-            info.ArgumentList.Add(argument);
-
-        var output = new StringBuilder();
-        using var process = new Process { StartInfo = info };
-        DataReceivedEventHandler received = (_, e) =>
-        {
-            if (e.Data is null) return;
-            lock (output) output.AppendLine(e.Data);
-            if (!string.IsNullOrWhiteSpace(e.Data)) progress?.Report(e.Data);
-        };
-        process.OutputDataReceived += received;
-        process.ErrorDataReceived += received;
-
-        if (!process.Start()) throw new InvalidOperationException("Unable to start WinGet.");
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        await process.WaitForExitAsync();
-        process.WaitForExit();
-        return (process.ExitCode, output.ToString());
-    }
+    internal static async Task<(int ExitCode, string Output)> RunAsync(IProgress<string>? progress, params string[] arguments) =>
+        await WindowsRepairService.RunProcessAsync(await ResolveAsync(), arguments, progress, CancellationToken.None, Encoding.UTF8);
 
     /// <summary>
     /// Each table is a header line, a line of dashes and the rows beneath it, up to a blank line.
