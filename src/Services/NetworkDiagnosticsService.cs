@@ -41,19 +41,18 @@ public static class NetworkDiagnosticsService
 
     internal static (string FileName, string[] Arguments) BuildCommand(string operation, string host)
     {
-        string System32(string file) => Path.Combine(Environment.SystemDirectory, file);
         return operation switch
         {
-            "Inventory" => (System32("ipconfig.exe"), new[] { "/all" }),
-            "WiFi" => (System32("netsh.exe"), new[] { "wlan", "show", "interfaces" }),
-            "Ping" => (System32("ping.exe"), new[] { "-n", "4", host }),
-            "DNS" => (System32("nslookup.exe"), new[] { host }),
-            "Trace" => (System32("tracert.exe"), new[] { "-d", "-h", "30", host }),
-            "Firewall" => (System32("netsh.exe"), new[] { "advfirewall", "show", "allprofiles" }),
-            "Connections" => (System32("netstat.exe"), new[] { "-ano" }),
-            "Routes" => (System32("route.exe"), new[] { "print" }),
-            "Neighbors" => (System32("arp.exe"), new[] { "-a" }),
-            "Statistics" => (System32("netstat.exe"), new[] { "-e" }),
+            "Inventory" => (WindowsRepairService.SystemExecutable("ipconfig.exe"), new[] { "/all" }),
+            "WiFi" => (WindowsRepairService.SystemExecutable("netsh.exe"), new[] { "wlan", "show", "interfaces" }),
+            "Ping" => (WindowsRepairService.SystemExecutable("ping.exe"), new[] { "-n", "4", host }),
+            "DNS" => (WindowsRepairService.SystemExecutable("nslookup.exe"), new[] { host }),
+            "Trace" => (WindowsRepairService.SystemExecutable("tracert.exe"), new[] { "-d", "-h", "30", host }),
+            "Firewall" => (WindowsRepairService.SystemExecutable("netsh.exe"), new[] { "advfirewall", "show", "allprofiles" }),
+            "Connections" => (WindowsRepairService.SystemExecutable("netstat.exe"), new[] { "-ano" }),
+            "Routes" => (WindowsRepairService.SystemExecutable("route.exe"), new[] { "print" }),
+            "Neighbors" => (WindowsRepairService.SystemExecutable("arp.exe"), new[] { "-a" }),
+            "Statistics" => (WindowsRepairService.SystemExecutable("netstat.exe"), new[] { "-e" }),
             _ => throw new ArgumentException("Unsupported network diagnostic: " + operation)
         };
     }

@@ -21,23 +21,28 @@ public static class WindowsRepairService
     }
 
     /// <summary>
+    /// The full path of a program in the Windows system directory, so no search of PATH or the
+    /// working directory takes place.
+    /// </summary>
+    internal static string SystemExecutable(string file) => Path.Combine(Environment.SystemDirectory, file);
+
+    /// <summary>
     /// The executable and arguments for an operation key. The battery report needs the output
     /// path chosen by the user; CHKDSK scans the drive that holds Windows without taking it offline.
     /// </summary>
     internal static (string FileName, string[] Arguments) BuildCommand(string operation, string? batteryPath)
     {
-        string system = Environment.SystemDirectory;
-        string systemDrive = (Path.GetPathRoot(system) ?? "C:\\").TrimEnd('\\', '/');
+        string systemDrive = (Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\").TrimEnd('\\', '/');
         return operation switch
         {
-            "SfcVerify" => (Path.Combine(system, "sfc.exe"), new[] { "/verifyonly" }),
-            "SfcRepair" => (Path.Combine(system, "sfc.exe"), new[] { "/scannow" }),
-            "DismCheck" => (Path.Combine(system, "dism.exe"), new[] { "/Online", "/Cleanup-Image", "/CheckHealth" }),
-            "DismScan" => (Path.Combine(system, "dism.exe"), new[] { "/Online", "/Cleanup-Image", "/ScanHealth" }),
-            "DismRepair" => (Path.Combine(system, "dism.exe"), new[] { "/Online", "/Cleanup-Image", "/RestoreHealth" }),
-            "DiskScan" => (Path.Combine(system, "chkdsk.exe"), new[] { systemDrive, "/scan" }),
+            "SfcVerify" => (SystemExecutable("sfc.exe"), new[] { "/verifyonly" }),
+            "SfcRepair" => (SystemExecutable("sfc.exe"), new[] { "/scannow" }),
+            "DismCheck" => (SystemExecutable("dism.exe"), new[] { "/Online", "/Cleanup-Image", "/CheckHealth" }),
+            "DismScan" => (SystemExecutable("dism.exe"), new[] { "/Online", "/Cleanup-Image", "/ScanHealth" }),
+            "DismRepair" => (SystemExecutable("dism.exe"), new[] { "/Online", "/Cleanup-Image", "/RestoreHealth" }),
+            "DiskScan" => (SystemExecutable("chkdsk.exe"), new[] { systemDrive, "/scan" }),
             "BatteryReport" when !string.IsNullOrWhiteSpace(batteryPath) =>
-                (Path.Combine(system, "powercfg.exe"), new[] { "/batteryreport", "/output", batteryPath }),
+                (SystemExecutable("powercfg.exe"), new[] { "/batteryreport", "/output", batteryPath }),
             "BatteryReport" => throw new ArgumentException("A battery report destination is required."),
             _ => throw new ArgumentException("Unsupported maintenance operation: " + operation)
         };
