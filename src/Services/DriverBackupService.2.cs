@@ -190,7 +190,7 @@ public static class DriverBackupService
     /// throwing if any level is a reparse point such as a symbolic link or junction. Each level
     /// must exist, since File.GetAttributes throws for a missing path.
     /// </summary>
-    private static void CheckAncestors(string path)
+    internal static void CheckAncestors(string path)
     {
         for (string? current = path; !string.IsNullOrEmpty(current); current = Path.GetDirectoryName(current))
         {
@@ -248,8 +248,9 @@ public static class DriverBackupService
         return full;
     }
 
-    private static (string Manufacturer, string Model) ReadComputerModel()
+    internal static (string Manufacturer, string Model) ReadComputerModel()
     {
+        if (!OperatingSystem.IsWindows()) return ("UnknownManufacturer", "UnknownModel");
         // Choosing the view by OS bitness lets a 32-bit process read the 64-bit hive.
         var view = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
         using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
@@ -278,7 +279,7 @@ public static class DriverBackupService
     /// 100,000 files stops it with IOException, and the 100,001st file throws because the check
     /// follows the add.
     /// </summary>
-    private static List<string> EnumerateBackupFiles(string directory, CancellationToken token)
+    internal static List<string> EnumerateBackupFiles(string directory, CancellationToken token)
     {
         const int maximumFiles = 100_000;
         var result = new List<string>();
