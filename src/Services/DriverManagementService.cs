@@ -67,7 +67,7 @@ public static class DriverManagementService
 
     public static async Task<DriverDiagnosticReport> ScanAsync(CancellationToken token)
     {
-        var powershell = WindowsRepairService.SystemExecutable(Path.Combine("WindowsPowerShell", "v1.0", "powershell.exe"));
+        var powershell = WindowsRepairService.PowerShell();
         if (!File.Exists(powershell)) throw new FileNotFoundException("Windows PowerShell is unavailable.");
         var (exitCode, output) = await WindowsRepairService.RunProcessAsync(powershell,
             new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command", Query }, null, token, Encoding.UTF8);
@@ -81,7 +81,7 @@ public static class DriverManagementService
     /// </summary>
     internal static DriverDiagnosticReport ParseReport(string json, DateTime capturedAtUtc)
     {
-        var scan = JsonSerializer.Deserialize<ScanOutput>(json.Trim(), new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+        var scan = JsonSerializer.Deserialize<ScanOutput>(json, new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
             ?? throw new InvalidDataException("Driver query returned no data.");
         return new(scan.Drivers ?? new(), scan.ProblemDevices ?? new(), capturedAtUtc);
     }

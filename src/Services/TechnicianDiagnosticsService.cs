@@ -10,16 +10,14 @@ namespace ValsaNex.Services;
 
 public static class TechnicianDiagnosticsService
 {
-    private static string PowerShell() => WindowsRepairService.SystemExecutable(Path.Combine("WindowsPowerShell", "v1.0", "powershell.exe"));
-
     internal static (string FileName, string[] Arguments) BuildDiagnostic(string operation) => operation switch
     {
         "SystemInfo" => (WindowsRepairService.SystemExecutable("systeminfo.exe"), Array.Empty<string>()),
-        "WindowsVersion" => (PowerShell(), new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command",
+        "WindowsVersion" => (WindowsRepairService.PowerShell(), new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command",
             "Get-CimInstance Win32_OperatingSystem | Format-List Caption,Version,BuildNumber,OSArchitecture,InstallDate,LastBootUpTime" }),
         "NetworkInfo" => (WindowsRepairService.SystemExecutable("ipconfig.exe"), new[] { "/all" }),
         "RoutingTable" => (WindowsRepairService.SystemExecutable("route.exe"), new[] { "print" }),
-        "DiskInfo" => (PowerShell(), new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command",
+        "DiskInfo" => (WindowsRepairService.PowerShell(), new[] { "-NoLogo", "-NoProfile", "-NonInteractive", "-Command",
             "Get-CimInstance Win32_LogicalDisk | Format-Table DeviceID,DriveType,FileSystem,VolumeName,Size,FreeSpace -AutoSize | Out-String -Width 200" }),
         _ => throw new ArgumentException("Unsupported diagnostic operation: " + operation)
     };

@@ -26,6 +26,8 @@ public static class WindowsRepairService
     /// </summary>
     internal static string SystemExecutable(string file) => Path.Combine(Environment.SystemDirectory, file);
 
+    internal static string PowerShell() => SystemExecutable(Path.Combine("WindowsPowerShell", "v1.0", "powershell.exe"));
+
     /// <summary>
     /// The executable and arguments for an operation key. The battery report needs the output
     /// path chosen by the user; CHKDSK scans the drive that holds Windows without taking it offline.
