@@ -110,6 +110,18 @@ public class UninstallerTests
         finally { Directory.Delete(folder, true); Directory.Delete(broken, true); }
     }
 
+    [Theory]
+    [InlineData("logs/app.log", "A standard local absolute path is required.")]
+    [InlineData("/opt/app/app.log:hidden", "Alternate data streams are not supported.")]
+    [InlineData("/opt/app/../app.log", "Unsafe path component.")]
+    [InlineData("/opt/app/app.log", "Installation directory is outside supported Program Files locations.")]
+    public void CleaningEligibilityRefusesUnsafePathsAndFoldersOutsideProgramFiles(string candidate, string reason)
+    {
+        var result = LeftoverCleaningEligibilityService.Evaluate(candidate, "/opt/app");
+        Assert.False(result.EligibleForReview);
+        Assert.Equal(reason, result.Reason);
+    }
+
     [Fact]
     public async Task FileIdentityMatchesUntilTheFileChangesAndIsRefusedOutsideTheCleaningRules()
     {
