@@ -98,7 +98,7 @@ public sealed class ProfessionalUninstallerWindow:Window
        string display=ReadText(entry,"DisplayName");
        if(string.IsNullOrWhiteSpace(display)||entry.GetValue("SystemComponent") is int system&&system!=0||!string.IsNullOrWhiteSpace(ReadText(entry,"ParentKeyName")))continue;
        bool msi=entry.GetValue("WindowsInstaller") is int installer&&installer==1&&Guid.TryParseExact(name,"B",out _);
-       found.Add(new InstalledApplication{Name=display,Publisher=ReadText(entry,"Publisher"),Version=ReadText(entry,"DisplayVersion"),Location=ReadText(entry,"InstallLocation").Trim().Trim('"').TrimEnd('\\'),Type=msi?"MSI":"EXE",Scope=hive==RegistryHive.LocalMachine?"Machine":"User",Hive=hive,View=view,ProductCode=msi?Guid.ParseExact(name,"B").ToString("B").ToUpperInvariant():"",RegistryKey=UninstallRoot+"\\"+name});
+       found.Add(new InstalledApplication{Name=display,Publisher=ReadText(entry,"Publisher"),Version=ReadText(entry,"DisplayVersion"),Location=ReadText(entry,"InstallLocation").Trim().Trim('"'),Type=msi?"MSI":"EXE",Scope=hive==RegistryHive.LocalMachine?"Machine":"User",Hive=hive,View=view,ProductCode=msi?Guid.ParseExact(name,"B").ToString("B").ToUpperInvariant():"",RegistryKey=UninstallRoot+"\\"+name});
       }
       catch(Exception ex){warnings.Add($"{hive}/{view}/{name}: {ex.Message}");}
      }
@@ -178,7 +178,6 @@ public sealed class ProfessionalUninstallerWindow:Window
     }
     await ReloadAsync();
    }
-   catch(System.ComponentModel.Win32Exception ex) when(ex.NativeErrorCode==1223){status="Cancelled";Append(status);}
    catch(Exception ex){status="Failed: "+ex.Message;Append("[ERROR] "+ex.Message);}
    finally
    {
