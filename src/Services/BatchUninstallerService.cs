@@ -36,7 +36,7 @@ public static class BatchUninstallerService
     /// Upper bound on one queue; PrepareQueue rejects any selection with more entries than this.
     /// </summary>
     public const int MaximumQueueSize = 20;
-    private const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+    internal const string UninstallRoot = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
 
     /// <summary>
     /// Last filter applied by ReadCandidate. A blank or whitespace name also counts as protected,
@@ -64,7 +64,7 @@ public static class BatchUninstallerService
     /// Returns the raw text of a string value, so expandable strings keep their %VARIABLE% tokens
     /// unexpanded. Missing or non-string values yield an empty string.
     /// </summary>
-    private static string ReadText(RegistryKey key, string name)
+    internal static string ReadText(RegistryKey key, string name)
         => key.GetValue(name, string.Empty,
             RegistryValueOptions.DoNotExpandEnvironmentNames) as string
             ?? string.Empty;

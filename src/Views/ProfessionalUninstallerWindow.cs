@@ -23,7 +23,6 @@ namespace ValsaNex.Views;
 
 public sealed class ProfessionalUninstallerWindow:Window
 {
- private const string UninstallRoot=@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
  private readonly DataGrid applications=new();
  private readonly TextBox search=new(),output=new();
  private List<InstalledApplication> installed=[];
@@ -73,11 +72,9 @@ public sealed class ProfessionalUninstallerWindow:Window
   applications.ItemsSource=installed.Where(x=>x.Name.Contains(query,StringComparison.OrdinalIgnoreCase)||x.Publisher.Contains(query,StringComparison.OrdinalIgnoreCase)).ToList();
  }
 
- private static string ReadText(RegistryKey key,string name)=>key.GetValue(name,"",RegistryValueOptions.DoNotExpandEnvironmentNames) as string??"";
-
  /// <summary>
- /// Reads every named, visible, top-level entry. Values are kept as stored, so an MSI entry
- /// compares equal with the batch service's own reading of it. The current-user hive is shared by
+ /// Reads every named, visible, top-level entry with the batch service's key path and value reader,
+ /// so an MSI entry compares equal with that service's own reading of it. The current-user hive is shared by
  /// both views, so it is read once.
  /// </summary>
  private static List<InstalledApplication> LoadApplications(List<string> warnings)
@@ -89,16 +86,16 @@ public sealed class ProfessionalUninstallerWindow:Window
     if(view==RegistryView.Registry64&&!Environment.Is64BitOperatingSystem||hive==RegistryHive.CurrentUser&&view==RegistryView.Registry32&&Environment.Is64BitOperatingSystem)continue;
     try
     {
-     using var baseKey=RegistryKey.OpenBaseKey(hive,view);using var root=baseKey.OpenSubKey(UninstallRoot,false);if(root is null)continue;
+     using var baseKey=RegistryKey.OpenBaseKey(hive,view);using var root=baseKey.OpenSubKey(BatchUninstallerService.UninstallRoot,false);if(root is null)continue;
      foreach(var name in root.GetSubKeyNames())
      {
       try
       {
        using var entry=root.OpenSubKey(name,false);if(entry is null)continue;
-       string display=ReadText(entry,"DisplayName");
-       if(string.IsNullOrWhiteSpace(display)||entry.GetValue("SystemComponent") is int system&&system!=0||!string.IsNullOrWhiteSpace(ReadText(entry,"ParentKeyName")))continue;
+       string display=BatchUninstallerService.ReadText(entry,"DisplayName");
+       if(string.IsNullOrWhiteSpace(display)||entry.GetValue("SystemComponent") is int system&&system!=0||!string.IsNullOrWhiteSpace(BatchUninstallerService.ReadText(entry,"ParentKeyName")))continue;
        bool msi=entry.GetValue("WindowsInstaller") is int installer&&installer==1&&Guid.TryParseExact(name,"B",out _);
-       found.Add(new InstalledApplication{Name=display,Publisher=ReadText(entry,"Publisher"),Version=ReadText(entry,"DisplayVersion"),Location=ReadText(entry,"InstallLocation").Trim().Trim('"'),Type=msi?"MSI":"EXE",Scope=hive==RegistryHive.LocalMachine?"Machine":"User",Hive=hive,View=view,ProductCode=msi?Guid.ParseExact(name,"B").ToString("B").ToUpperInvariant():"",RegistryKey=UninstallRoot+"\\"+name});
+       found.Add(new InstalledApplication{Name=display,Publisher=BatchUninstallerService.ReadText(entry,"Publisher"),Version=BatchUninstallerService.ReadText(entry,"DisplayVersion"),Location=BatchUninstallerService.ReadText(entry,"InstallLocation").Trim().Trim('"'),Type=msi?"MSI":"EXE",Scope=hive==RegistryHive.LocalMachine?"Machine":"User",Hive=hive,View=view,ProductCode=msi?Guid.ParseExact(name,"B").ToString("B").ToUpperInvariant():"",RegistryKey=BatchUninstallerService.UninstallRoot+"\\"+name});
       }
       catch(Exception ex){warnings.Add($"{hive}/{view}/{name}: {ex.Message}");}
      }
@@ -161,7 +158,7 @@ public sealed class ProfessionalUninstallerWindow:Window
     using var timeout=new CancellationTokenSource(TimeSpan.FromMinutes(30));
     Append("--------------------");Append(application.Name);
     await BackupRegistryAsync(application,timeout.Token);
-    var candidate=new BatchUninstallCandidate(application.Name,application.Publisher,application.Version,application.ProductCode,application.Hive,application.View,UninstallRoot+"\\"+application.ProductCode);
+    var candidate=new BatchUninstallCandidate(application.Name,application.Publisher,application.Version,application.ProductCode,application.Hive,application.View,BatchUninstallerService.UninstallRoot+"\\"+application.ProductCode);
     var removal=await Task.Run(()=>BatchUninstallExecutionService.ExecuteOneAsync(candidate,timeout.Token));
     exitCode=removal.ExitCode;status=removal.Assessment;removalVerified=removal.RemovalVerified;
     Append(removal.Assessment);Append("Exit code: "+(exitCode?.ToString()??"Not executed"));
