@@ -131,7 +131,7 @@ public static class OfficeAcquisitionService
         return candidates[0];
     }
 
-    private static async Task VerifySignatureAsync(
+    internal static async Task VerifySignatureAsync(
         string executable,
         CancellationToken token)
     {

@@ -990,8 +990,8 @@ namespace ValsaNex.Views
                     Append(message);
                 });
 
-                // The five-minute token is passed only to DownloadAsync; the extraction below runs
-                // without a timeout token.
+                // The five-minute token covers the download and the extraction's signature and
+                // hash checks below.
                 OfficeAcquisitionResult package=
                     await Task.Run(
                         ()=>OfficeAcquisitionService
@@ -1038,7 +1038,8 @@ namespace ValsaNex.Views
                     ()=>OfficeAcquisitionService
                         .ExtractAsync(
                             package,
-                            progress));
+                            progress,
+                            timeout.Token));
 
                 result="ODT downloaded and validated";
                 Append(result);
