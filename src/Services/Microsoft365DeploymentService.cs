@@ -118,7 +118,7 @@ public static class Microsoft365DeploymentService
         // The version identity is read first, so a file that is not the deployment tool fails
         // without starting the signature check.
         if (info.CompanyName != "Microsoft Corporation" ||
-            info.ProductName?.StartsWith("Microsoft Office", StringComparison.OrdinalIgnoreCase) != true)
+            info.ProductName?.Contains("Office", StringComparison.OrdinalIgnoreCase) != true)
         {
             details.Add("Office identity check: FAILED");
             return details;
