@@ -158,34 +158,19 @@ public static class Microsoft365DeploymentService
 
         if (location is null)
         {
-            if (product != "O365BusinessRetail" && product != "O365ProPlusRetail")
-                throw new InvalidOperationException("Unsupported Microsoft 365 edition.");
-
-            if (architecture != "32" && architecture != "64")
-                throw new InvalidOperationException("Unsupported architecture.");
+            OfficeRepositoryService.CheckSelection(product, architecture);
 
             var languageElement = new XElement("Language", new XAttribute("ID", language));
 
             if (language == "MatchOS")
                 languageElement.Add(new XAttribute("Fallback", "en-us"));
 
-            document = new XDocument(
+            document = OfficeRepositoryService.CreateDocument(
                 new XElement(
-                    "Configuration",
-                    new XElement(
-                        "Add",
-                        new XAttribute("OfficeClientEdition", architecture),
-                        new XAttribute("Channel", "Current"),
-                        new XElement("Product", new XAttribute("ID", product), languageElement)),
-                    new XElement(
-                        "Display",
-                        new XAttribute("Level", "Full"),
-                        new XAttribute("AcceptEULA", "FALSE")),
-                    new XElement("Updates", new XAttribute("Enabled", "TRUE")),
-                    new XElement(
-                        "Property",
-                        new XAttribute("Name", "FORCEAPPSHUTDOWN"),
-                        new XAttribute("Value", "FALSE"))));
+                    "Add",
+                    new XAttribute("OfficeClientEdition", architecture),
+                    new XAttribute("Channel", "Current"),
+                    new XElement("Product", new XAttribute("ID", product), languageElement)));
         }
         else
         {
@@ -221,8 +206,9 @@ public static class Microsoft365DeploymentService
     {
         // The setup file stays open for reading from validation until the tool has finished, so
         // it cannot be replaced in between.
+        string full = Path.GetFullPath(setupPath);
         await using var setupGuard = new FileStream(
-            Path.GetFullPath(setupPath), FileMode.Open, FileAccess.Read, FileShare.Read);
+            full, FileMode.Open, FileAccess.Read, FileShare.Read);
 
         List<string> validation = await ValidateOdtAsync(setupPath);
 
@@ -262,7 +248,6 @@ public static class Microsoft365DeploymentService
         configuration.Save(file);
         progress.Report("Configuration: " + file);
 
-        string full = Path.GetFullPath(setupPath);
         var start = new ProcessStartInfo
         {
             FileName = full,

@@ -124,17 +124,7 @@ public static class OfficeRepositoryService
         bool downloadMode,
         bool allowCdnFallback)
     {
-        // Only these two edition IDs are accepted, compared case-sensitively.
-        if (product != "O365BusinessRetail" &&
-            product != "O365ProPlusRetail")
-        {
-            throw new InvalidOperationException(
-                "Unsupported Microsoft 365 edition.");
-        }
-
-        if (architecture != "32" && architecture != "64")
-            throw new InvalidOperationException(
-                "Unsupported architecture.");
+        CheckSelection(product, architecture);
 
         string safeLocation = ValidateRepository(location);
 
@@ -198,8 +188,31 @@ public static class OfficeRepositoryService
                 allowCdnFallback ? "TRUE" : "FALSE"),
             productElement);
 
+        return CreateDocument(add);
+    }
+
+    /// <summary>
+    /// Shared with the online configuration that Microsoft365DeploymentService runs.
+    /// </summary>
+    internal static void CheckSelection(string product, string architecture)
+    {
+        // Only these two edition IDs are accepted, compared case-sensitively.
+        if (product != "O365BusinessRetail" &&
+            product != "O365ProPlusRetail")
+        {
+            throw new InvalidOperationException(
+                "Unsupported Microsoft 365 edition.");
+        }
+
+        if (architecture != "32" && architecture != "64")
+            throw new InvalidOperationException(
+                "Unsupported architecture.");
+    }
+
+    internal static XDocument CreateDocument(XElement add)
+    {
         // The Display, Updates and Property elements are fixed; only the Add element varies with
-        // the arguments.
+        // the caller.
         var document = new XDocument(
             new XElement(
                 "Configuration",
