@@ -1,12 +1,14 @@
 /*
  * Keeps the user's local installers in one indented JSON file under the application data root.
  * Load returns the whole list (empty when the file is missing); Add, Update and Delete load it,
- * change it and write it back through a temporary file, under one static lock.
+ * change it and write it back through a temporary file, under one static lock. Installer paths are
+ * stored in PortablePathService's form and returned resolved to full paths.
  */
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using ValsaNex.Models;
 using ValsaNex.Services;
 
@@ -32,8 +34,11 @@ public static class CustomSoftwareRepository
             if (!File.Exists(StorageFile))
                 return new();
 
-            return JsonSerializer.Deserialize<List<CustomSoftwarePackage>>(File.ReadAllText(StorageFile), Options)
+            var packages = JsonSerializer.Deserialize<List<CustomSoftwarePackage>>(File.ReadAllText(StorageFile), Options)
                    ?? throw new InvalidDataException("Invalid custom software data.");
+            foreach (var package in packages)
+                package.InstallerPath = PortablePathService.ResolvePath(package.InstallerPath);
+            return packages;
         }
     }
 
@@ -85,7 +90,11 @@ public static class CustomSoftwareRepository
 
         try
         {
-            File.WriteAllText(temporaryFile, JsonSerializer.Serialize(packages, Options));
+            // The stored copy takes the storage form; the callers' packages keep their full paths.
+            var stored = JsonSerializer.SerializeToNode(packages, Options)!.AsArray();
+            foreach (var package in stored)
+                package!["InstallerPath"] = PortablePathService.ToStoragePath(package["InstallerPath"]!.GetValue<string>());
+            File.WriteAllText(temporaryFile, stored.ToJsonString(Options));
             File.Move(temporaryFile, StorageFile, true);
         }
         finally

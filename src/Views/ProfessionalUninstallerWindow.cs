@@ -168,9 +168,14 @@ public sealed class ProfessionalUninstallerWindow:Window
      else
      {
       // Each file also gets the cleaning rules' verdict against the install folder.
-      report=await Task.Run(()=>LeftoverScannerService.Scan(application.Name,application.Location,timeout.Token));
-      leftovers=await Task.Run(()=>report.Items.Select(item=>new LeftoverReviewItem{Type=item.Type,Location=item.Path,Bytes=item.Bytes,Assessment=item.Type=="File"?item.Assessment+" | "+LeftoverCleaningEligibilityService.Evaluate(item.Path,application.Location).Reason:item.Assessment}).ToList());
-      Append(Local("Leftover candidates: ","Posibles residuos: ")+leftovers.Count);
+      // A refused scan leaves the verified removal standing: it is noted and nothing is opened.
+      try
+      {
+       report=await Task.Run(()=>LeftoverScannerService.Scan(application.Name,application.Location,timeout.Token));
+       leftovers=await Task.Run(()=>report.Items.Select(item=>new LeftoverReviewItem{Type=item.Type,Location=item.Path,Bytes=item.Bytes,Assessment=item.Type=="File"?item.Assessment+" | "+LeftoverCleaningEligibilityService.Evaluate(item.Path,application.Location).Reason:item.Assessment}).ToList());
+       Append(Local("Leftover candidates: ","Posibles residuos: ")+leftovers.Count);
+      }
+      catch(InvalidOperationException ex){report=null;Append(Local("Leftover scan skipped: ","Busqueda de residuos omitida: ")+ex.Message);}
      }
     }
     await ReloadAsync();

@@ -10,8 +10,8 @@ public class DeploymentTests
     [Fact]
     public void RepositoryKeepsAddedPackagesThroughUpdateAndDelete()
     {
-        var first = new CustomSoftwarePackage { Name = "Tool A", InstallerPath = @"C:\Installers\a.msi" };
-        var second = new CustomSoftwarePackage { Name = "Tool B", InstallerPath = @"C:\Installers\b.exe" };
+        var first = new CustomSoftwarePackage { Name = "Tool A", InstallerPath = Path.Combine(Path.GetTempPath(), "Installers", "a.msi") };
+        var second = new CustomSoftwarePackage { Name = "Tool B", InstallerPath = Path.Combine(Path.GetTempPath(), "Installers", "b.exe") };
         CustomSoftwareRepository.Add(first);
         CustomSoftwareRepository.Add(second);
 
@@ -21,8 +21,35 @@ public class DeploymentTests
 
         var stored = CustomSoftwareRepository.Load().Where(p => p.Id == first.Id || p.Id == second.Id).ToList();
         Assert.Equal("2.0", Assert.Single(stored).Version);
+        Assert.Equal(first.InstallerPath, stored[0].InstallerPath);
         Assert.Throws<InvalidOperationException>(() => CustomSoftwareRepository.Update(second));
         CustomSoftwareRepository.Delete(first.Id);
+    }
+
+    [Fact]
+    public void RepositoryRefusesUnusableInstallerPathsAndResolvesPortableOnes()
+    {
+        Assert.Throws<InvalidDataException>(() => CustomSoftwareRepository.Add(new CustomSoftwarePackage { InstallerPath = "setup.exe" }));
+        Assert.Throws<InvalidDataException>(() => CustomSoftwareRepository.Add(new CustomSoftwarePackage { InstallerPath = Path.Combine(Path.GetTempPath(), "notes.txt") }));
+
+        var file = Path.Combine(ApplicationStorageService.DataRoot, "Repository", "custom-software.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        var saved = File.Exists(file) ? File.ReadAllText(file) : null;
+        try
+        {
+            File.WriteAllText(file, "[{\"Id\":\"p\",\"InstallerPath\":\"portable:Tools/a.msi\"}]");
+            var path = Assert.Single(CustomSoftwareRepository.Load()).InstallerPath;
+            Assert.True(Path.IsPathFullyQualified(path));
+            Assert.StartsWith(PortablePathService.SoftwareDirectory, path);
+
+            File.WriteAllText(file, "[{\"Id\":\"p\",\"InstallerPath\":\"portable:Tools/../../a.msi\"}]");
+            Assert.Throws<InvalidDataException>(() => CustomSoftwareRepository.Load());
+        }
+        finally
+        {
+            if (saved is null) File.Delete(file);
+            else File.WriteAllText(file, saved);
+        }
     }
 
     [Fact]
