@@ -93,7 +93,7 @@ public static class CustomSoftwareRepository
             // The stored copy takes the storage form; the callers' packages keep their full paths.
             var stored = JsonSerializer.SerializeToNode(packages, Options)!.AsArray();
             foreach (var package in stored)
-                package!["InstallerPath"] = PortablePathService.ToStoragePath(package["InstallerPath"]!.GetValue<string>());
+                package![nameof(CustomSoftwarePackage.InstallerPath)] = PortablePathService.ToStoragePath(package[nameof(CustomSoftwarePackage.InstallerPath)]!.GetValue<string>());
             File.WriteAllText(temporaryFile, stored.ToJsonString(Options));
             File.Move(temporaryFile, StorageFile, true);
         }
