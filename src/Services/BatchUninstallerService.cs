@@ -1,9 +1,10 @@
 /*
  * Builds a list of removable MSI applications from the registry Uninstall keys, then rechecks a
  * technician's selection before removal. LoadInventory walks the Uninstall key under the
- * local-machine and current-user hives, in both the 32-bit and 64-bit views. It passes each subkey
- * name through ReadCandidate, which keeps only braced-GUID Windows Installer entries that have no
- * removal restrictions, no parent or release type and no protected name. PrepareQueue rereads each
+ * local-machine hive in both the 32-bit and 64-bit views, and once under the current-user hive,
+ * which both views share. It passes each subkey name through ReadCandidate, which keeps only
+ * braced-GUID Windows Installer entries that have no removal restrictions, no parent or release
+ * type and no protected name. PrepareQueue rereads each
  * chosen entry through the same ReadCandidate filter and compares it with the selection and with
  * Windows Installer's record. It returns one plan item per entry, with a ready flag and a reason.
  */
@@ -107,8 +108,9 @@ public static class BatchUninstallerService
             return null;
         }
 
-        // Path relative to the hive root; the same path is stored in the candidate.
-        var subKey = $@"{UninstallRoot}\{productCode}";
+        // Path relative to the hive root, built from the normalized code below; the same path is
+        // stored in the candidate, so a key named with lower-case hex rereads as the same record.
+        var subKey = $@"{UninstallRoot}\{productId.ToString("B").ToUpperInvariant()}";
         using var baseKey = RegistryKey.OpenBaseKey(hive, view);
         using var registrationKey = baseKey.OpenSubKey(subKey, false);
         if (registrationKey is null)
@@ -160,8 +162,8 @@ public static class BatchUninstallerService
     }
 
     /// <summary>
-    /// Scans up to four registry contexts: two hives by two views, or two contexts on a 32-bit
-    /// system. It returns the surviving candidates plus a warning for each context or entry that
+    /// Scans up to three registry contexts: the local-machine hive in both views and the shared
+    /// current-user hive once, or two contexts on a 32-bit system. It returns the surviving candidates plus a warning for each context or entry that
     /// could not be read. Cancellation is checked before each context and each subkey, and it is
     /// rethrown rather than recorded as a warning.
     /// </summary>
@@ -185,7 +187,10 @@ public static class BatchUninstallerService
             foreach (var view in views)
             {
                 token.ThrowIfCancellationRequested();
-                if (view == RegistryView.Registry64 && !Environment.Is64BitOperatingSystem)
+                // The current-user Uninstall key is shared by both views on a 64-bit system, so it
+                // is read once, through the 64-bit view.
+                if (view == RegistryView.Registry64 && !Environment.Is64BitOperatingSystem ||
+                    hive == RegistryHive.CurrentUser && view == RegistryView.Registry32 && Environment.Is64BitOperatingSystem)
                 {
                     continue;
                 }

@@ -188,7 +188,7 @@ public static class BulkImportService
             // error.
             result.Packages = result.Packages.OrderBy(p => p.Name).ToList();
             return result;
-        }, cancellationToken);
+        });
     }
 
     /// <summary>

@@ -183,10 +183,10 @@ public sealed class HardwareDiagnosticsWindow : Window
         {
             // These properties are in bytes. For example, 536870912000 becomes "500.00 GiB
             // (536870912000 bytes)".
-            if(property is "Capacity" or "Size" or "FreeSpace" or "TotalPhysicalMemory" or "MaxCapacityEx") return (raw/(1024.0*1024*1024)).ToString("F2")+" GiB ("+raw+" bytes)";
+            if(property is "Capacity" or "Size" or "FreeSpace" or "TotalPhysicalMemory") return (raw/(1024.0*1024*1024)).ToString("F2")+" GiB ("+raw+" bytes)";
             // These properties are in KiB. For example, 16777216 divided by 1048576 gives "16.00
             // GiB (16777216 KiB)".
-            if(property is "TotalVisibleMemorySize" or "FreePhysicalMemory" or "TotalVirtualMemorySize" or "FreeVirtualMemory" or "MaxCapacity") return (raw/(1024.0*1024)).ToString("F2")+" GiB ("+raw+" KiB)";
+            if(property is "TotalVisibleMemorySize" or "FreePhysicalMemory" or "TotalVirtualMemorySize" or "FreeVirtualMemory" or "MaxCapacity" or "MaxCapacityEx") return (raw/(1024.0*1024)).ToString("F2")+" GiB ("+raw+" KiB)";
             if(property is "CurrentClockSpeed" or "MaxClockSpeed") return raw+" MHz"; if(property is "LoadPercentage" or "EstimatedChargeRemaining") return raw+"%"; if(property=="CurrentRefreshRate") return raw+" Hz";
         }
         return value.ToString();
