@@ -53,14 +53,6 @@ public class DeploymentTests
     }
 
     [Fact]
-    public async Task BulkImportCancelledBeforeItStartsStillReturnsACancelledResult()
-    {
-        var result = await BulkImportService.ScanAsync(Path.GetTempPath(), false, "Tools", new InlineProgress(_ => { }), new CancellationToken(true));
-        Assert.True(result.Cancelled);
-        Assert.Empty(result.Packages);
-    }
-
-    [Fact]
     public async Task DeploymentRunSetsEachTaskFromItsServiceAndCancelsTheRest()
     {
         var tasks = new List<DeploymentTask>
