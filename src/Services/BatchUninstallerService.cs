@@ -4,9 +4,9 @@
  * local-machine hive in both the 32-bit and 64-bit views, and once under the current-user hive,
  * which both views share. It passes each subkey name through ReadCandidate, which keeps only
  * braced-GUID Windows Installer entries that have no removal restrictions, no parent or release
- * type and no protected name. PrepareQueue rereads each
- * chosen entry through the same ReadCandidate filter and compares it with the selection and with
- * Windows Installer's record. It returns one plan item per entry, with a ready flag and a reason.
+ * type and no protected name. PrepareQueue rereads each chosen entry through the same
+ * ReadCandidate filter and compares it with the selection and with Windows Installer's record. It
+ * returns one plan item per entry, with a ready flag and a reason.
  */
 using System.Linq;
 using Microsoft.Win32;
@@ -108,9 +108,11 @@ public static class BatchUninstallerService
             return null;
         }
 
-        // Path relative to the hive root, built from the normalized code below; the same path is
-        // stored in the candidate, so a key named with lower-case hex rereads as the same record.
-        var subKey = $@"{UninstallRoot}\{productId.ToString("B").ToUpperInvariant()}";
+        // The product code is normalized to upper-case braced form, so a key named with lower-case
+        // hex still yields the same identity string and stored path for later comparisons.
+        var normalizedCode = productId.ToString("B").ToUpperInvariant();
+        // Path relative to the hive root; the same path is stored in the candidate.
+        var subKey = $@"{UninstallRoot}\{normalizedCode}";
         using var baseKey = RegistryKey.OpenBaseKey(hive, view);
         using var registrationKey = baseKey.OpenSubKey(subKey, false);
         if (registrationKey is null)
@@ -149,23 +151,32 @@ public static class BatchUninstallerService
             return null;
         }
 
-        // The product code is normalized to upper-case braced form, so a key named with lower-case
-        // hex still yields the same identity string for later comparisons.
         return new BatchUninstallCandidate(
             name,
             ReadText(registrationKey, "Publisher"),
             ReadText(registrationKey, "DisplayVersion"),
-            productId.ToString("B").ToUpperInvariant(),
+            normalizedCode,
             hive,
             view,
             subKey);
     }
 
     /// <summary>
+    /// True for a context that a scan leaves out: the 64-bit view on a 32-bit system, and the
+    /// current-user hive's 32-bit view on a 64-bit system, since both views share that hive's
+    /// Uninstall key and it is read once, through the 64-bit view.
+    /// </summary>
+    internal static bool SkipsContext(RegistryHive hive, RegistryView view)
+        => view == RegistryView.Registry64 && !Environment.Is64BitOperatingSystem ||
+           hive == RegistryHive.CurrentUser && view == RegistryView.Registry32 &&
+           Environment.Is64BitOperatingSystem;
+
+    /// <summary>
     /// Scans up to three registry contexts: the local-machine hive in both views and the shared
-    /// current-user hive once, or two contexts on a 32-bit system. It returns the surviving candidates plus a warning for each context or entry that
-    /// could not be read. Cancellation is checked before each context and each subkey, and it is
-    /// rethrown rather than recorded as a warning.
+    /// current-user hive once, or two contexts on a 32-bit system. It returns the surviving
+    /// candidates plus a warning for each context or entry that could not be read. Cancellation is
+    /// checked before each context and each subkey, and it is rethrown rather than recorded as a
+    /// warning.
     /// </summary>
     public static BatchUninstallInventory LoadInventory(CancellationToken token)
     {
@@ -187,10 +198,7 @@ public static class BatchUninstallerService
             foreach (var view in views)
             {
                 token.ThrowIfCancellationRequested();
-                // The current-user Uninstall key is shared by both views on a 64-bit system, so it
-                // is read once, through the 64-bit view.
-                if (view == RegistryView.Registry64 && !Environment.Is64BitOperatingSystem ||
-                    hive == RegistryHive.CurrentUser && view == RegistryView.Registry32 && Environment.Is64BitOperatingSystem)
+                if (SkipsContext(hive, view))
                 {
                     continue;
                 }

@@ -83,7 +83,7 @@ public sealed class ProfessionalUninstallerWindow:Window
   foreach(var hive in new[]{RegistryHive.LocalMachine,RegistryHive.CurrentUser})
    foreach(var view in new[]{RegistryView.Registry32,RegistryView.Registry64})
    {
-    if(view==RegistryView.Registry64&&!Environment.Is64BitOperatingSystem||hive==RegistryHive.CurrentUser&&view==RegistryView.Registry32&&Environment.Is64BitOperatingSystem)continue;
+    if(BatchUninstallerService.SkipsContext(hive,view))continue;
     try
     {
      using var baseKey=RegistryKey.OpenBaseKey(hive,view);using var root=baseKey.OpenSubKey(BatchUninstallerService.UninstallRoot,false);if(root is null)continue;
