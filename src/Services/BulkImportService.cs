@@ -146,7 +146,7 @@ public static class BulkImportService
                             progress.Report("[FOUND] " + package.Name);
                         }
                         catch (OperationCanceledException) { throw; }
-                        catch (Exception ex) { result.Errors.Add(file + ": " + ex.Message); progress.Report("[WARNING] " + fileInfoName(file)); }
+                        catch (Exception ex) { result.Errors.Add(file + ": " + ex.Message); progress.Report("[WARNING] " + FileName(file)); }
                     }
 
                     // Subfolders are pushed only after the current folder's files are done; the
@@ -194,5 +194,5 @@ public static class BulkImportService
     /// <summary>
     /// Reduces a path to its file name for warning messages.
     /// </summary>
-    private static string fileInfoName(string path) => Path.GetFileName(path);
+    private static string FileName(string path) => Path.GetFileName(path);
 }

@@ -510,7 +510,7 @@ public static class OfficeAcquisitionService
             progress.Report(line);
 
         // The report must contain this exact line; without it, setup.exe is not returned.
-        if (!validation.Contains("Office identity check: PASSED"))
+        if (!validation.Contains(Microsoft365DeploymentService.IdentityPassed))
         {
             throw new InvalidOperationException(
                 "Extracted ODT requires manual review.");

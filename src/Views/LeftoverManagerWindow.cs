@@ -326,7 +326,6 @@ public sealed class LeftoverManagerWindow : Window
         {
             try
             {
-                string historyId;
                 // History is written even if the loop threw. The outcome reads as verified only
                 // when every chosen file succeeded, so a single skip marks it partial.
                 OperationHistoryService.Record(
@@ -335,8 +334,8 @@ public sealed class LeftoverManagerWindow : Window
                     "Leftover Manager",
                     succeeded == chosen.Count ? "Recovery copies verified" : "Partial or failed recovery copy",
                     started,
-                    default(int?),
-                    out historyId);
+                    null,
+                    out _);
             }
             finally
             {

@@ -874,11 +874,10 @@ namespace ValsaNex.Views
                             .ValidateOdtAsync(
                                 selectedFile));
 
-                    // Validation passes only when the details contain this exact line. If the
-                    // service changes that wording, every validation result becomes "Review
-                    // required".
+                    // Validation passes only when the details contain the service's exact
+                    // identity line.
                     result=details.Contains(
-                        "Office identity check: PASSED")
+                        Microsoft365DeploymentService.IdentityPassed)
                         ? "Preliminary validation passed"
                         : "Review required";
                 }
